@@ -8,9 +8,9 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         /// </summary>
         internal static void AccessWindowsAppSDK()
         {
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", System.AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", global::System.AppContext.BaseDirectory);
             // The invariant culture keeps the process ID free of locale formatting.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", System.Environment.ProcessId.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY_PID", global::System.Environment.ProcessId.ToString(global::System.Globalization.CultureInfo.InvariantCulture));
 
             // Both variables are set before the runtime is loaded.
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();

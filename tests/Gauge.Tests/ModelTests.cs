@@ -1,0 +1,41 @@
+using Gauge.Models;
+using Xunit;
+
+namespace Gauge.Tests;
+
+public class ModelTests
+{
+    [Fact]
+    public void CommandLineTakesOptionsAndRefusesBadOnes()
+    {
+        var cli = CommandLine.Parse(["--fake", "--scene", "cpu", "--span", "300", "--size", "800x600", "--ready-file", "r"]);
+        Assert.True(cli.Fake);
+        Assert.Equal(("cpu", 300, 800, 600), (cli.Scene, cli.Span, cli.Width, cli.Height));
+        Assert.True(cli.Unattended);
+        string[][] bad = [["--nope"], ["--scene", "CPU"], ["--span", "7"], ["--size", "800X600"], ["--scale", "50"], ["--bench-self", "10"], ["--trace"]];
+        foreach (var args in bad) Assert.Throws<ArgumentException>(() => CommandLine.Parse(args));
+    }
+
+    [Fact]
+    public void SettingsFallBackOnBadValuesAndKeepUnknownKeys()
+    {
+        var settings = Settings.Parse("""{"intervalMs": 2000, "scene": "nope", "miniOpacity": 30, "trayMode": "x", "extra": 7}""");
+        Assert.Equal((2000, "overview", 60, "both"), (settings.IntervalMs, settings.Scene, settings.MiniOpacity, settings.TrayMode));
+        settings.Span = 3600;
+        settings.Save();
+        var loaded = Settings.Load();
+        Assert.Equal(3600, loaded.Span);
+        Assert.Contains("\"extra\": 7", loaded.Serialize());
+    }
+
+    [Fact]
+    public void UnattendedRunsAreIsolated()
+    {
+        Assert.True(LaunchPolicy.Isolated(CommandLine.Parse(["--screenshot", "s.png"])));
+        Assert.False(LaunchPolicy.Isolated(CommandLine.Parse(["--hidden"])));
+    }
+
+    [Fact]
+    public void TraySelectionKeepsKnownIdsOnceInOrder() =>
+        Assert.Equal(["network", "cpu"], TrayReadings.Selection(["network", "gpu", "cpu", "network"]));
+}
