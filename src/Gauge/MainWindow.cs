@@ -1,11 +1,19 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using Gauge.Interop;
 using Gauge.Models;
+using Microsoft.UI;
 using Microsoft.UI.Dispatching;
+using Microsoft.UI.Input;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
 using Windows.Graphics;
+using VirtualKey = Windows.System.VirtualKey;
+using VirtualKeyModifiers = Windows.System.VirtualKeyModifiers;
+using Windows.UI.Core;
 using WinRT.Interop;
 
 namespace Gauge;
@@ -15,7 +23,9 @@ internal sealed partial class MainWindow : Window
 {
     private readonly CommandLine cli;
     private readonly nint hwnd;
-    private readonly Grid root = new();
+    /// <summary>Transparent rather than empty, so that pointer input over the view reaches it.</summary>
+    private readonly Grid root = new() { Background = new SolidColorBrush(Colors.Transparent) };
+    private readonly ListView table = new() { DisplayMemberPath = nameof(TableRow.AccessibleName), Visibility = Visibility.Collapsed };
     private readonly Stopwatch clock = new();
     private Engine engine = null!;
     private DispatcherQueueTimer frames = null!;
@@ -26,6 +36,29 @@ internal sealed partial class MainWindow : Window
         hwnd = WindowNative.GetWindowHandle(this);
         Title = "Gauge";
         Content = root;
+        root.Children.Add(table);
+        var menu = new MenuFlyout();
+        foreach (var command in Commands.All)
+        {
+            var accelerator = new KeyboardAccelerator { Key = (VirtualKey)command.Key, Modifiers = (VirtualKeyModifiers)command.Modifiers };
+            accelerator.Invoked += (_, e) => { e.Handled = true; Run(command.Id); };
+            root.KeyboardAccelerators.Add(accelerator);
+            var item = new MenuFlyoutItem { Text = command.Title, KeyboardAcceleratorTextOverride = command.Shortcut };
+            item.Click += (_, _) => Run(command.Id);
+            menu.Items.Add(item);
+        }
+        root.ContextFlyout = menu;
+        root.PointerMoved += (_, e) => Pointer(e, 0);
+        root.PointerPressed += (_, e) => Pointer(e, 1);
+        root.PointerReleased += (_, e) => Pointer(e, 2);
+        root.PointerWheelChanged += (_, e) => Pointer(e, 3);
+        root.KeyDown += (_, e) => Key(e, 1);
+        root.KeyUp += (_, e) => Key(e, 0);
+        root.SizeChanged += (_, e) =>
+        {
+            double pixels = root.XamlRoot.RasterizationScale;
+            engine.Resize((uint)(e.NewSize.Width * pixels), (uint)(e.NewSize.Height * pixels), Scale);
+        };
     }
 
     /// <summary>Starts the engine on this window, draws at the view's frame interval, and shows the
@@ -47,6 +80,9 @@ internal sealed partial class MainWindow : Window
         frames.Interval = TimeSpan.FromSeconds(engine.FrameInterval);
         clock.Start();
         frames.Start();
+        table.ItemsSource = engine.Rows.Items;
+        ShowTable(cli.Table || engine.Settings.Table);
+        if (cli.Topmost) ((OverlappedPresenter)AppWindow.Presenter).IsAlwaysOnTop = true;
         if (cli.Hidden) Hide();
         else Activate();
     }
@@ -68,6 +104,77 @@ internal sealed partial class MainWindow : Window
     }
 
     private void OnTick() => engine.Update();
+
+    /// <summary>The one dispatcher of Commands.All, for the keyboard, the menus and automation.</summary>
+    internal void Run(string id)
+    {
+        try
+        {
+            switch (id)
+            {
+                case "table":
+                    ShowTable(engine.Settings.Table = table.Visibility != Visibility.Visible);
+                    engine.Settings.Save();
+                    break;
+                case "help":
+                    _ = Dialog("Gauge Help", new TextBlock { Text = string.Join("\n", Commands.All.Select(c => $"{c.Title}: {c.Shortcut}")) }).ShowAsync();
+                    break;
+                case "quit": Quit(); break;
+                default: engine.Run(id); break;
+            }
+        }
+        catch (InvalidOperationException e) { Report(e.Message); }
+    }
+
+    /// <summary>The table stands in place of the view, which stops drawing meanwhile.</summary>
+    private void ShowTable(bool show)
+    {
+        table.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        engine.SetVisible(!show);
+    }
+
+    /// <summary>Saves the settings, frees the engine and exits.</summary>
+    internal void Quit()
+    {
+        frames.Stop();
+        engine.Settings.Save();
+        engine.Free();
+        Native.pm_shutdown();
+        Application.Current.Exit();
+    }
+
+    /// <summary>An engine error, shown with the native text and written to gauge.log.</summary>
+    private void Report(string text)
+    {
+        App.WriteLog(text);
+        _ = Dialog("Gauge", new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap }).ShowAsync();
+    }
+
+    private ContentDialog Dialog(string title, object content) =>
+        new() { Title = title, Content = content, CloseButtonText = "Close", XamlRoot = root.XamlRoot };
+
+    private void Pointer(PointerRoutedEventArgs e, int kind)
+    {
+        var point = e.GetCurrentPoint(root);
+        var p = point.Properties;
+        float pixels = (float)root.XamlRoot.RasterizationScale;
+        Native.Check(Native.pm_view_pointer(engine.View, new PointerEvent
+        {
+            X = (float)point.Position.X * pixels, Y = (float)point.Position.Y * pixels, Kind = kind, Wheel = p.MouseWheelDelta,
+            Buttons = (p.IsLeftButtonPressed ? 1 : 0) | (p.IsRightButtonPressed ? 2 : 0) | (p.IsMiddleButtonPressed ? 4 : 0),
+        }));
+    }
+
+    /// <summary>Hands the view the keys that no accelerator takes, with modifiers as Commands counts them.</summary>
+    private void Key(KeyRoutedEventArgs e, int down)
+    {
+        int modifiers = (Pressed(VirtualKey.Control) ? 1 : 0) | (Pressed(VirtualKey.Menu) ? 2 : 0) | (Pressed(VirtualKey.Shift) ? 4 : 0);
+        if (Commands.All.Any(c => c.Key == (int)e.Key && c.Modifiers == modifiers)) return;
+        Native.Check(Native.pm_view_key(engine.View, new KeyEvent { Key = (int)e.Key, Modifiers = modifiers, Down = down }));
+    }
+
+    private static bool Pressed(VirtualKey key) =>
+        InputKeyboardSource.GetKeyStateForCurrentThread(key).HasFlag(CoreVirtualKeyStates.Down);
 
     /// <summary>--scale, else the window's own.</summary>
     private float Scale => cli.Scale != 0 ? cli.Scale / 100f : GetDpiForWindow(hwnd) / 96f;

@@ -1,4 +1,5 @@
 using Gauge.Interop;
+using Gauge.Models;
 using Xunit;
 using static Gauge.Tests.Setup;
 
@@ -31,6 +32,29 @@ public class EngineTests
         Assert.Equal(0, events);
         Assert.EndsWith("b/s", engine.Rows.Items[3].Value);
         Assert.EndsWith("°F", engine.Rows.Items[4].Value);
+        engine.Free();
+    }
+
+    [Fact]
+    public void CommandsChangeTheEngineAndSaveTheSettings()
+    {
+        var engine = Started(cli: CommandLine.Parse(["--scene", "cpu"]));
+        Assert.Equal((1, "overview"), (engine.Scene, engine.Settings.Scene));
+        Assert.True(engine.Run("3d"));
+        Assert.True(engine.Run("span:2"));
+        Assert.True(engine.Run("scene:0"));
+        Assert.True(engine.ThreeD);
+        var saved = Settings.Load();
+        Assert.Equal((3600, "overview", true), (saved.Span, saved.Scene, saved.Map3d));
+        engine.Run("3d");
+        engine.Run("3d");
+        Assert.False(engine.ThreeD); // the overview has no 3D form
+        Assert.True(engine.Run("pause"));
+        engine.Update();
+        Thread.Sleep(100);
+        Assert.False(engine.Update());
+        Assert.True(engine.Paused);
+        Assert.False(engine.Run("table"));
         engine.Free();
     }
 }
