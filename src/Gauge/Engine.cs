@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text;
 using Gauge.Interop;
 using Gauge.Models;
 
@@ -108,6 +109,27 @@ internal sealed class Engine(CommandLine cli, Settings settings)
         return true;
     }
 
+    /// <summary>Writes every metric over the current span up to now as CSV; returns the rows written.</summary>
+    internal unsafe int Export(string path)
+    {
+        var ids = Metrics().Select(m => m.Id).ToArray();
+        long to = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        int rows;
+        fixed (int* i = ids) fixed (byte* p = Utf8(path))
+            Native.Check(rows = Native.pm_export(Monitor, i, ids.Length, 0, to - CommandLine.Spans[Span] * 1000L, to, 0, p));
+        return rows;
+    }
+
+    /// <summary>Applies changed settings: the view's options at once, and a monitor made anew when
+    /// the interval or the history setting differs from the one it was made with.</summary>
+    internal void Apply(int previousIntervalMs, bool previousHistory)
+    {
+        ApplyOptions();
+        if (previousIntervalMs == Settings.IntervalMs && previousHistory == Settings.History) return;
+        Native.pm_monitor_free(Monitor);
+        StartMonitor();
+    }
+
     private void ApplyScene() =>
         Native.Check(Native.pm_view_set_scene(View, Scene, new SceneOptions { SpanSeconds = CommandLine.Spans[Span], ThreeD = ThreeD ? 1 : 0 }));
 
@@ -141,4 +163,6 @@ internal sealed class Engine(CommandLine cli, Settings settings)
         if (handle == 0) Native.Check(-1);
         return handle;
     }
+
+    private static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text + "\0");
 }

@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Windows.Graphics;
+using Windows.Storage.Pickers;
 using VirtualKey = Windows.System.VirtualKey;
 using VirtualKeyModifiers = Windows.System.VirtualKeyModifiers;
 using Windows.UI.Core;
@@ -41,10 +42,10 @@ internal sealed partial class MainWindow : Window
         foreach (var command in Commands.All)
         {
             var accelerator = new KeyboardAccelerator { Key = (VirtualKey)command.Key, Modifiers = (VirtualKeyModifiers)command.Modifiers };
-            accelerator.Invoked += (_, e) => { e.Handled = true; Run(command.Id); };
+            accelerator.Invoked += (sender, e) => { e.Handled = true; _ = Run(command.Id); };
             root.KeyboardAccelerators.Add(accelerator);
             var item = new MenuFlyoutItem { Text = command.Title, KeyboardAcceleratorTextOverride = command.Shortcut };
-            item.Click += (_, _) => Run(command.Id);
+            item.Click += (_, _) => _ = Run(command.Id);
             menu.Items.Add(item);
         }
         root.ContextFlyout = menu;
@@ -54,6 +55,12 @@ internal sealed partial class MainWindow : Window
         root.PointerWheelChanged += (_, e) => Pointer(e, 3);
         root.KeyDown += (_, e) => Key(e, 1);
         root.KeyUp += (_, e) => Key(e, 0);
+        AppWindow.Closing += (_, e) =>
+        {
+            e.Cancel = true;
+            if (cli.Tray || engine.Settings.CloseToTray) Hide();
+            else Quit();
+        };
         root.SizeChanged += (_, e) =>
         {
             double pixels = root.XamlRoot.RasterizationScale;
@@ -85,13 +92,14 @@ internal sealed partial class MainWindow : Window
         if (cli.Topmost) ((OverlappedPresenter)AppWindow.Presenter).IsAlwaysOnTop = true;
         if (cli.Hidden) Hide();
         else Activate();
+        if (engine.Settings.StartMinimised) ((OverlappedPresenter)AppWindow.Presenter).Minimize();
     }
 
     /// <summary>Shows, restores and brings the window to the front.</summary>
     internal void ShowMain()
     {
         AppWindow.Show();
-        engine.SetVisible(true);
+        engine.SetVisible(table.Visibility != Visibility.Visible);
         (AppWindow.Presenter as OverlappedPresenter)?.Restore();
         Activate();
         SetForegroundWindow(hwnd);
@@ -106,7 +114,7 @@ internal sealed partial class MainWindow : Window
     private void OnTick() => engine.Update();
 
     /// <summary>The one dispatcher of Commands.All, for the keyboard, the menus and automation.</summary>
-    internal void Run(string id)
+    internal async Task Run(string id)
     {
         try
         {
@@ -116,8 +124,10 @@ internal sealed partial class MainWindow : Window
                     ShowTable(engine.Settings.Table = table.Visibility != Visibility.Visible);
                     engine.Settings.Save();
                     break;
+                case "export": await Export(); break;
+                case "settings": await EditSettings(); break;
                 case "help":
-                    _ = Dialog("Gauge Help", new TextBlock { Text = string.Join("\n", Commands.All.Select(c => $"{c.Title}: {c.Shortcut}")) }).ShowAsync();
+                    await Dialog("Gauge Help", new TextBlock { Text = string.Join("\n", Commands.All.Select(c => $"{c.Title}: {c.Shortcut}")) }).ShowAsync();
                     break;
                 case "quit": Quit(); break;
                 default: engine.Run(id); break;
@@ -125,6 +135,56 @@ internal sealed partial class MainWindow : Window
         }
         catch (InvalidOperationException e) { Report(e.Message); }
     }
+
+    private async Task Export()
+    {
+        var picker = new FileSavePicker { SuggestedFileName = "gauge" };
+        picker.FileTypeChoices.Add("CSV", [".csv"]);
+        InitializeWithWindow.Initialize(picker, hwnd);
+        if (await picker.PickSaveFileAsync() is { } file) engine.Export(file.Path);
+    }
+
+    /// <summary>One control for each user setting; the changes apply and are saved when it closes.</summary>
+    private async Task EditSettings()
+    {
+        var s = engine.Settings;
+        int[] intervals = [1000, 2000, 5000];
+        string[] units = ["bytes", "bits"], temperatures = ["celsius", "fahrenheit"];
+        var interval = Choice("Sampling interval", ["1 s", "2 s", "5 s"], Array.IndexOf(intervals, s.IntervalMs));
+        var unit = Choice("Network units", units, Array.IndexOf(units, s.NetworkUnits));
+        var temperature = Choice("Temperature", temperatures, Array.IndexOf(temperatures, s.Temperature));
+        var lowPower = new ToggleSwitch { Header = "Low power", IsOn = s.LowPower };
+        var history = new ToggleSwitch { Header = "Keep history", IsOn = s.History };
+        var closeToTray = new ToggleSwitch { Header = "Close to the notification area", IsOn = s.CloseToTray };
+        var startMinimised = new ToggleSwitch { Header = "Start minimised", IsOn = s.StartMinimised };
+        var trayMode = Choice("Notification area shows", TrayReadings.Modes, Array.IndexOf(TrayReadings.Modes, s.TrayMode));
+        var readings = TrayReadings.Known.Select(id => new CheckBox { Content = id, IsChecked = s.TrayMetrics.Contains(id) }).ToArray();
+        var opacity = new Slider { Header = "Mini window opacity", Minimum = 60, Maximum = 100, Value = s.MiniOpacity };
+        var startup = new ToggleSwitch { Header = "Start with Windows" };
+        var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        var state = await Startup.Read();
+        void Show(StartupState shown) => (startup.IsOn, startup.IsEnabled, description.Text) = (shown.Enabled, shown.CanChange, shown.Description);
+        Show(state);
+        startup.Toggled += async (_, _) => { if (startup.IsOn != state.Enabled) Show(state = await Startup.Set(startup.IsOn)); };
+        var panel = new StackPanel { Spacing = 8 };
+        foreach (UIElement control in (UIElement[])[interval, unit, temperature, lowPower, history, closeToTray, startMinimised, trayMode, .. readings, opacity, startup, description])
+            panel.Children.Add(control);
+        await Dialog("Settings", panel).ShowAsync();
+
+        var (previousInterval, previousHistory) = (s.IntervalMs, s.History);
+        s.IntervalMs = intervals[interval.SelectedIndex];
+        s.NetworkUnits = units[unit.SelectedIndex];
+        s.Temperature = temperatures[temperature.SelectedIndex];
+        (s.LowPower, s.History, s.CloseToTray, s.StartMinimised) = (lowPower.IsOn, history.IsOn, closeToTray.IsOn, startMinimised.IsOn);
+        s.TrayMode = TrayReadings.Modes[trayMode.SelectedIndex];
+        s.TrayMetrics = TrayReadings.Selection(readings.Where(r => r.IsChecked == true).Select(r => (string)r.Content));
+        s.MiniOpacity = (int)opacity.Value;
+        engine.Apply(previousInterval, previousHistory);
+        s.Save();
+    }
+
+    private static ComboBox Choice(string header, string[] items, int selected) =>
+        new() { Header = header, ItemsSource = items, SelectedIndex = selected };
 
     /// <summary>The table stands in place of the view, which stops drawing meanwhile.</summary>
     private void ShowTable(bool show)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Gauge.Interop;
 using Gauge.Models;
 using Xunit;
@@ -55,6 +56,36 @@ public class EngineTests
         Assert.False(engine.Update());
         Assert.True(engine.Paused);
         Assert.False(engine.Run("table"));
+        engine.Free();
+    }
+
+    [Fact]
+    public void ExportWritesTheSpanAsCsvAndFailsWithTheNativeText()
+    {
+        var engine = Started();
+        NextTick(engine);
+        NextTick(engine);
+        var path = Path.GetTempFileName();
+        int rows = engine.Export(path);
+        var lines = File.ReadAllLines(path);
+        Assert.Equal("time,cpu,memory,disks,network,temperature", lines[0]);
+        Assert.True(rows >= 2);
+        Assert.Equal(rows + 1, lines.Length);
+        var error = Assert.Throws<InvalidOperationException>(() => engine.Export("/no/such/folder/gauge.csv"));
+        Assert.Contains("cannot write /no/such/folder/gauge.csv", error.Message);
+        engine.Free();
+    }
+
+    [Fact]
+    public void ANewIntervalMakesTheMonitorAnewAtThatInterval()
+    {
+        var engine = Started();
+        engine.Settings.IntervalMs = 300;
+        engine.Apply(20, true);
+        var clock = Stopwatch.StartNew();
+        NextTick(engine);
+        NextTick(engine);
+        Assert.InRange(clock.ElapsedMilliseconds, 550, 3000);
         engine.Free();
     }
 }

@@ -38,4 +38,11 @@ public class ModelTests
     [Fact]
     public void TraySelectionKeepsKnownIdsOnceInOrder() =>
         Assert.Equal(["network", "cpu"], TrayReadings.Selection(["network", "gpu", "cpu", "network"]));
+
+    [Fact]
+    public void StartupCommandQuotesThePathAndStartsHidden()
+    {
+        var exe = Path.GetFullPath("my apps/Gauge.exe");
+        Assert.Equal($"\"{exe}\" --hidden", StartupRegistration.Command("my apps/Gauge.exe"));
+    }
 }
