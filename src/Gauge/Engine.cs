@@ -75,8 +75,12 @@ internal sealed class Engine(CommandLine cli, Settings settings)
         return true;
     }
 
+    /// <summary>"Label: value" for each reading that Settings.TrayMetrics selects.</summary>
+    internal IEnumerable<string> Selected() =>
+        Rows.Items.Where(r => Settings.TrayMetrics.Contains(r.Key)).Select(r => $"{r.Label}: {r.Value}");
+
     /// <summary>The metric list, read again whenever the monitor's generation changes.</summary>
-    private unsafe (int Id, int Unit, string Name, string Label)[] Metrics()
+    internal unsafe (int Id, int Unit, string Name, string Label)[] Metrics()
     {
         uint now = Native.pm_monitor_generation(Monitor);
         if (metrics.Length > 0 && now == generation) return metrics;

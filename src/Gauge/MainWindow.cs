@@ -30,6 +30,9 @@ internal sealed partial class MainWindow : Window
     private readonly Stopwatch clock = new();
     private Engine engine = null!;
     private DispatcherQueueTimer frames = null!;
+    private Tray tray = null!;
+    private MiniWindow? mini;
+    private bool quitting;
 
     internal MainWindow(CommandLine cli)
     {
@@ -90,9 +93,15 @@ internal sealed partial class MainWindow : Window
         table.ItemsSource = engine.Rows.Items;
         ShowTable(cli.Table || engine.Settings.Table);
         if (cli.Topmost) ((OverlappedPresenter)AppWindow.Presenter).IsAlwaysOnTop = true;
+        tray = new Tray(this, hwnd, engine);
+        tray.Refresh();
+        if (cli.Mini || engine.Settings.MiniOpen) OpenMini();
         if (cli.Hidden) Hide();
-        else Activate();
-        if (engine.Settings.StartMinimised) ((OverlappedPresenter)AppWindow.Presenter).Minimize();
+        else
+        {
+            Activate();
+            if (engine.Settings.StartMinimised) ((OverlappedPresenter)AppWindow.Presenter).Minimize();
+        }
     }
 
     /// <summary>Shows, restores and brings the window to the front.</summary>
@@ -111,7 +120,42 @@ internal sealed partial class MainWindow : Window
         engine.SetVisible(false);
     }
 
-    private void OnTick() => engine.Update();
+    private void OnTick()
+    {
+        if (!engine.Update()) return;
+        tray.Update();
+        mini?.Update();
+    }
+
+    /// <summary>The menu of the icons and the mini window.</summary>
+    internal TrayMenuEntry[] Menu => TrayReadings.Menu(mini is not null, engine.Paused, engine.Settings.TrayMetrics);
+
+    /// <summary>Runs an entry of Menu.</summary>
+    internal void Choose(string id)
+    {
+        if (id == "show") ShowMain();
+        else if (id.StartsWith("reading:"))
+        {
+            TrayReadings.Toggle(engine.Settings, id[8..]);
+            tray.Refresh();
+            mini?.Update();
+        }
+        else _ = Run(id);
+    }
+
+    private void OpenMini()
+    {
+        mini = new MiniWindow(this, engine);
+        mini.Closed += (_, _) =>
+        {
+            mini = null;
+            // Quitting keeps it open for the next start.
+            if (quitting) return;
+            engine.Settings.MiniOpen = false;
+            engine.Settings.Save();
+        };
+        mini.Activate();
+    }
 
     /// <summary>The one dispatcher of Commands.All, for the keyboard, the menus and automation.</summary>
     internal async Task Run(string id)
@@ -128,6 +172,14 @@ internal sealed partial class MainWindow : Window
                 case "settings": await EditSettings(); break;
                 case "help":
                     await Dialog("Gauge Help", new TextBlock { Text = string.Join("\n", Commands.All.Select(c => $"{c.Title}: {c.Shortcut}")) }).ShowAsync();
+                    break;
+                case "mini":
+                    if (mini is not null) mini.Close();
+                    else
+                    {
+                        engine.Settings.MiniOpen = true;
+                        OpenMini();
+                    }
                     break;
                 case "quit": Quit(); break;
                 default: engine.Run(id); break;
@@ -158,7 +210,7 @@ internal sealed partial class MainWindow : Window
         var closeToTray = new ToggleSwitch { Header = "Close to the notification area", IsOn = s.CloseToTray };
         var startMinimised = new ToggleSwitch { Header = "Start minimised", IsOn = s.StartMinimised };
         var trayMode = Choice("Notification area shows", TrayReadings.Modes, Array.IndexOf(TrayReadings.Modes, s.TrayMode));
-        var readings = TrayReadings.Known.Select(id => new CheckBox { Content = id, IsChecked = s.TrayMetrics.Contains(id) }).ToArray();
+        var readings = TrayReadings.Known.Select((id, i) => new CheckBox { Content = TrayReadings.Titles[i], IsChecked = s.TrayMetrics.Contains(id) }).ToArray();
         var opacity = new Slider { Header = "Mini window opacity", Minimum = 60, Maximum = 100, Value = s.MiniOpacity };
         var startup = new ToggleSwitch { Header = "Start with Windows" };
         var description = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -177,10 +229,13 @@ internal sealed partial class MainWindow : Window
         s.Temperature = temperatures[temperature.SelectedIndex];
         (s.LowPower, s.History, s.CloseToTray, s.StartMinimised) = (lowPower.IsOn, history.IsOn, closeToTray.IsOn, startMinimised.IsOn);
         s.TrayMode = TrayReadings.Modes[trayMode.SelectedIndex];
-        s.TrayMetrics = TrayReadings.Selection(readings.Where(r => r.IsChecked == true).Select(r => (string)r.Content));
+        s.TrayMetrics = [.. TrayReadings.Known.Where((_, i) => readings[i].IsChecked == true)];
         s.MiniOpacity = (int)opacity.Value;
         engine.Apply(previousInterval, previousHistory);
         s.Save();
+        tray.Refresh();
+        mini?.SetOpacity(s.MiniOpacity);
+        mini?.Update();
     }
 
     private static ComboBox Choice(string header, string[] items, int selected) =>
@@ -196,6 +251,8 @@ internal sealed partial class MainWindow : Window
     /// <summary>Saves the settings, frees the engine and exits.</summary>
     internal void Quit()
     {
+        quitting = true;
+        tray.Remove();
         frames.Stop();
         engine.Settings.Save();
         engine.Free();
@@ -244,5 +301,5 @@ internal sealed partial class MainWindow : Window
 
     [LibraryImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static partial bool SetForegroundWindow(nint window);
+    internal static partial bool SetForegroundWindow(nint window);
 }

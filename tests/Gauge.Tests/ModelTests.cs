@@ -45,4 +45,17 @@ public class ModelTests
         var exe = Path.GetFullPath("my apps/Gauge.exe");
         Assert.Equal($"\"{exe}\" --hidden", StartupRegistration.Command("my apps/Gauge.exe"));
     }
+
+    [Fact]
+    public void TrayMenuFollowsPauseAndSelectionAndTogglesSaveTheSelection()
+    {
+        var menu = TrayReadings.Menu(false, true, ["memory"]);
+        Assert.Equal(["show", "mini", "pause", "readings", "settings", "quit"], menu.Select(e => e.Id));
+        Assert.Equal([false, true], [menu[1].Checked, menu[2].Checked]);
+        Assert.Equal(["reading:memory"], menu[3].Children!.Where(e => e.Checked).Select(e => e.Id));
+        var settings = new Settings();
+        TrayReadings.Toggle(settings, "cpu");
+        TrayReadings.Toggle(settings, "disks");
+        Assert.Equal(["memory", "network", "disks"], Settings.Load().TrayMetrics);
+    }
 }
