@@ -124,6 +124,19 @@ internal sealed class Engine(CommandLine cli, Settings settings)
         return rows;
     }
 
+    /// <summary>Writes the view's picture to path as a PNG.</summary>
+    internal unsafe void Screenshot(string path)
+    {
+        fixed (byte* p = Utf8(path)) Native.Check(Native.pm_view_screenshot(View, p));
+    }
+
+    /// <summary>Writes the view's status as two lines: the frames drawn and the mean frame time.</summary>
+    internal void WriteBench(string path)
+    {
+        Native.Check(Native.pm_view_get_status(View, out var status));
+        File.WriteAllText(path, FormattableString.Invariant($"frames {status.Frames}\nframe_ms {status.FrameMs:0.###}\n"));
+    }
+
     /// <summary>Applies changed settings: the view's options at once, and a monitor made anew when
     /// the interval or the history setting differs from the one it was made with.</summary>
     internal void Apply(int previousIntervalMs, bool previousHistory)

@@ -28,6 +28,7 @@ internal sealed partial class MainWindow : Window
     private readonly Grid root = new() { Background = new SolidColorBrush(Colors.Transparent) };
     private readonly ListView table = new() { DisplayMemberPath = nameof(TableRow.AccessibleName), Visibility = Visibility.Collapsed };
     private readonly Stopwatch clock = new();
+    private readonly TaskCompletionSource firstFrame = new();
     private Engine engine = null!;
     private DispatcherQueueTimer frames = null!;
     private Tray tray = null!;
@@ -84,6 +85,7 @@ internal sealed partial class MainWindow : Window
         {
             engine.Frame(clock.Elapsed.TotalSeconds);
             clock.Restart();
+            firstFrame.TrySetResult();
             // Low power changes the interval.
             frames.Interval = TimeSpan.FromSeconds(engine.FrameInterval);
         };
@@ -96,12 +98,40 @@ internal sealed partial class MainWindow : Window
         tray = new Tray(this, hwnd, engine);
         tray.Refresh();
         if (cli.Mini || engine.Settings.MiniOpen) OpenMini();
-        if (cli.Hidden) Hide();
+        if (cli.Hidden || cli.BenchHidden) Hide();
         else
         {
             Activate();
             if (engine.Settings.StartMinimised) ((OverlappedPresenter)AppWindow.Presenter).Minimize();
         }
+        RunUnattended();
+    }
+
+    /// <summary>The options of a run that nobody watches, in this order.</summary>
+    private async void RunUnattended()
+    {
+        try
+        {
+            if (cli.ReadyFile is { } ready)
+            {
+                await firstFrame.Task;
+                File.WriteAllText(ready, "");
+            }
+            if (cli.Automation is { } automation)
+                foreach (var id in File.ReadLines(automation).Select(line => line.Trim()).Where(line => line.Length > 0))
+                    if (Commands.All.Any(c => c.Id == id)) await Run(id);
+                    else App.WriteLog($"Unknown automation command: {id}");
+            if (cli.Screenshot is not null || cli.Quit) await Task.Delay(cli.AfterMs);
+            if (cli.Screenshot is { } screenshot) engine.Screenshot(screenshot);
+            if (cli.Quit) Quit();
+            else if (cli.BenchSeconds > 0)
+            {
+                await Task.Delay(cli.BenchSeconds * 1000);
+                engine.WriteBench(cli.BenchOutput!);
+                Quit();
+            }
+        }
+        catch (Exception e) when (e is InvalidOperationException or IOException) { Report(e.Message); }
     }
 
     /// <summary>Shows, restores and brings the window to the front.</summary>

@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
+using System.IO.Compression;
 using Gauge.Interop;
 using Gauge.Models;
 using Xunit;
@@ -86,6 +88,36 @@ public class EngineTests
         NextTick(engine);
         NextTick(engine);
         Assert.InRange(clock.ElapsedMilliseconds, 550, 3000);
+        engine.Free();
+    }
+
+    [Fact]
+    public void ScreenshotsArePngsOfTheViewAndFailWithTheNativeText()
+    {
+        var engine = Started();
+        var path = Path.GetTempFileName();
+        engine.Screenshot(path);
+        var png = File.ReadAllBytes(path);
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], png[..4]);
+        Assert.Equal((640, 480), (BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(16)), BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(20))));
+        var pixels = new MemoryStream();
+        new ZLibStream(new MemoryStream(png, 41, BinaryPrimitives.ReadInt32BigEndian(png.AsSpan(33))), CompressionMode.Decompress).CopyTo(pixels);
+        Assert.Equal((1 + 640 * 3) * 480, pixels.Length);
+        Assert.Equal(0xFF, pixels.ToArray()[1]); // the light theme's white
+        var error = Assert.Throws<InvalidOperationException>(() => engine.Screenshot("/no/such/folder/shot.png"));
+        Assert.Contains("cannot write /no/such/folder/shot.png", error.Message);
+        engine.Free();
+    }
+
+    [Fact]
+    public void BenchFiguresComeFromTheFramesDrawn()
+    {
+        var engine = Started();
+        engine.Frame(0.010);
+        engine.Frame(0.020);
+        var path = Path.GetTempFileName();
+        engine.WriteBench(path);
+        Assert.Equal(["frames 2", "frame_ms 15"], File.ReadAllLines(path));
         engine.Free();
     }
 }
