@@ -150,7 +150,7 @@ internal sealed class Engine(CommandLine cli, Settings settings)
     private void ApplyScene() =>
         Native.Check(Native.pm_view_set_scene(View, Scene, new SceneOptions { SpanSeconds = CommandLine.Spans[Span], ThreeD = ThreeD ? 1 : 0 }));
 
-    internal void ApplyOptions() =>
+    private void ApplyOptions() =>
         Native.Check(Native.pm_view_set_options(View, new ViewOptions { LowPower = Settings.LowPower ? 1 : 0, NetworkBits = (int)(Flags & 1), Fahrenheit = (int)(Flags >> 1) }));
 
     internal double FrameInterval => Native.pm_view_frame_interval(View);
