@@ -77,7 +77,7 @@ internal sealed class Engine(CommandLine cli, Settings settings)
 
     /// <summary>"Label: value" for each reading that Settings.TrayMetrics selects.</summary>
     internal IEnumerable<string> Selected() =>
-        Rows.Items.Where(r => Settings.TrayMetrics.Contains(r.Key)).Select(r => $"{r.Label}: {r.Value}");
+        Rows.Items.Where(r => Settings.TrayMetrics.Contains(r.Key)).Select(r => r.AccessibleName);
 
     /// <summary>The metric list, read again whenever the monitor's generation changes.</summary>
     internal unsafe (int Id, int Unit, string Name, string Label)[] Metrics()

@@ -78,13 +78,13 @@ internal sealed partial class Tray
 
     private void Notify(int action, (int Id, string? Reading) icon)
     {
-        var row = engine.Rows.Items.FirstOrDefault(r => r.Key == icon.Reading);
         var data = new NotifyIconData
         {
             Size = Marshal.SizeOf<NotifyIconData>(), Window = window, Id = icon.Id, CallbackMessage = CallbackMessage,
             Flags = MessageFlag | IconFlag | TipFlag | (icon.Id == 0 ? 0 : GuidFlag),
             Icon = LoadIconW(0, 32512), // the stock application icon; Gauge has no art of its own
-            Tip = icon.Reading is null ? string.Join("\n", engine.Selected().Prepend("Gauge")) : $"{row?.Label}: {row?.Value}",
+            Tip = icon.Reading is null ? string.Join("\n", engine.Selected().Prepend("Gauge"))
+                : engine.Rows.Items.FirstOrDefault(r => r.Key == icon.Reading)?.AccessibleName ?? "",
             Item = icon.Id == 0 ? default : TrayIdentity.ForReading(icon.Id),
         };
         Shell_NotifyIconW(action, ref data);
