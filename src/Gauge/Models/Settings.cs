@@ -50,35 +50,35 @@ internal sealed class Settings
         catch (JsonException) { }
         // Values outside the known choice sets fall back to defaults.
         int[] intervals = [1000, 2000, 5000];
-        T<int>("intervalMs", 1000, v => s.IntervalMs = v);
+        Read<int>("intervalMs", 1000, v => s.IntervalMs = v);
         if (!intervals.Contains(s.IntervalMs)) s.IntervalMs = 1000;
-        T<int>("span", 60, v => s.Span = v);
+        Read<int>("span", 60, v => s.Span = v);
         if (Array.IndexOf(CommandLine.Spans, s.Span) < 0) s.Span = 60;
-        T<string>("scene", "overview", v => s.Scene = v);
+        Read<string>("scene", "overview", v => s.Scene = v);
         if (Array.IndexOf(CommandLine.Scenes, s.Scene) < 0) s.Scene = "overview";
-        T<string>("networkUnits", "bytes", v => s.NetworkUnits = v);
+        Read<string>("networkUnits", "bytes", v => s.NetworkUnits = v);
         if (s.NetworkUnits != "bits") s.NetworkUnits = "bytes";
-        T<string>("temperature", "celsius", v => s.Temperature = v);
+        Read<string>("temperature", "celsius", v => s.Temperature = v);
         if (s.Temperature != "fahrenheit") s.Temperature = "celsius";
-        T<bool>("map3d", false, v => s.Map3d = v);
-        T<bool>("table", false, v => s.Table = v);
-        T<bool>("lowPower", false, v => s.LowPower = v);
+        Read<bool>("map3d", false, v => s.Map3d = v);
+        Read<bool>("table", false, v => s.Table = v);
+        Read<bool>("lowPower", false, v => s.LowPower = v);
         // Stored opacity is pinned to 60..100, so 30 becomes 60 and 150 becomes 100.
-        T<int>("miniOpacity", 100, v => s.MiniOpacity = Math.Clamp(v, 60, 100));
-        T<int?>("miniX", null, v => s.MiniX = v);
-        T<int?>("miniY", null, v => s.MiniY = v);
-        T<bool>("startMinimised", false, v => s.StartMinimised = v);
-        T<bool>("miniOpen", false, v => s.MiniOpen = v);
-        T<bool>("history", true, v => s.History = v);
-        T<bool>("closeToTray", true, v => s.CloseToTray = v); // default on for a new install
-        T<string>("trayMode", "both", v => s.TrayMode = Array.IndexOf(TrayReadings.Modes, v) >= 0 ? v : "both");
+        Read<int>("miniOpacity", 100, v => s.MiniOpacity = Math.Clamp(v, 60, 100));
+        Read<int?>("miniX", null, v => s.MiniX = v);
+        Read<int?>("miniY", null, v => s.MiniY = v);
+        Read<bool>("startMinimised", false, v => s.StartMinimised = v);
+        Read<bool>("miniOpen", false, v => s.MiniOpen = v);
+        Read<bool>("history", true, v => s.History = v);
+        Read<bool>("closeToTray", true, v => s.CloseToTray = v); // default on for a new install
+        Read<string>("trayMode", "both", v => s.TrayMode = Array.IndexOf(TrayReadings.Modes, v) >= 0 ? v : "both");
         // An absent stored list keeps the default selection.
         if (s.raw["trayMetrics"] is JsonArray sel)
             s.TrayMetrics = TrayReadings.Selection(
                 sel.OfType<JsonValue>().Select(v => v.TryGetValue<string>(out var id) ? id : ""));
         return s;
 
-        void T<V>(string key, V fallback, Action<V> apply)
+        void Read<V>(string key, V fallback, Action<V> apply)
         {
             // A key that is missing, or holds the wrong JSON type (a string where an int is
             // expected), applies the fallback instead.
