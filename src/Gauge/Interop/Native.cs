@@ -57,20 +57,20 @@ internal static partial class Native
     [LibraryImport(Library)] internal static partial int pm_view_set_scene(IntPtr view, int scene, in SceneOptions options);
     [LibraryImport(Library)] internal static partial int pm_view_set_options(IntPtr view, in ViewOptions options);
     [LibraryImport(Library)] internal static partial int pm_view_resize(IntPtr view, uint width, uint height, float scale);
-    [LibraryImport(Library)] internal static unsafe partial int pm_view_get_status(IntPtr view, out ViewStatus status);
+    [LibraryImport(Library)] internal static partial int pm_view_get_status(IntPtr view, out ViewStatus status);
     [LibraryImport(Library)] internal static partial int pm_view_frame(IntPtr view, double dt);
     [LibraryImport(Library)] internal static partial double pm_view_frame_interval(IntPtr view);
     [LibraryImport(Library)] internal static partial void pm_view_invalidate(IntPtr view);
     [LibraryImport(Library)] internal static partial int pm_view_set_visible(IntPtr view, int visible);
     [LibraryImport(Library)] internal static partial int pm_view_release_resources(IntPtr view);
-    [LibraryImport(Library)] internal static unsafe partial int pm_view_pointer(IntPtr view, in PointerEvent e);
-    [LibraryImport(Library)] internal static unsafe partial int pm_view_key(IntPtr view, in KeyEvent e);
+    [LibraryImport(Library)] internal static partial int pm_view_pointer(IntPtr view, in PointerEvent e);
+    [LibraryImport(Library)] internal static partial int pm_view_key(IntPtr view, in KeyEvent e);
     [LibraryImport(Library)] internal static unsafe partial int pm_view_poll_events(IntPtr view, ViewEvent* events, int capacity);
     [LibraryImport(Library)] internal static unsafe partial int pm_view_items(IntPtr view, ViewItem* items, int capacity);
     [LibraryImport(Library)] internal static unsafe partial int pm_view_screenshot(IntPtr view, byte* path);
 
-    [LibraryImport(Library)] internal static unsafe partial int pm_theme_builtin(int index, out Theme theme);
-    [LibraryImport(Library)] internal static unsafe partial int pm_view_set_theme(IntPtr view, in Theme theme);
+    [LibraryImport(Library)] internal static partial int pm_theme_builtin(int index, out Theme theme);
+    [LibraryImport(Library)] internal static partial int pm_view_set_theme(IntPtr view, in Theme theme);
 
     internal static void InstallResolver()
     {
